@@ -49,6 +49,14 @@ namespace RDS_Knight_Service
             this.CanHandleSessionChangeEvent = true;
         }
 
+        static void Main(string[] args)
+        {
+            // A Windows service starts in System32, while every file it reads is relative to its
+            // own folder.
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+            ServiceRunner.Startup(args, new Service(), true);
+        }
+
         /////////////////////////////////////////////////////////////////////////////////////////////////
 
         [DllImport("kernel32.dll")]
@@ -224,7 +232,7 @@ namespace RDS_Knight_Service
 
                     if (!this.License.IsSecurityEssentialsEdition)
                     {
-                        SecurityModeBase newSecMode = SecurityModeBase.Secure;
+                        SecurityModeBase newSecMode = SecurityModeBase.secured;
 
                         // NAME
                         if ((!isWhitelisted) && this.License.IsValid
@@ -235,10 +243,10 @@ namespace RDS_Knight_Service
                         }
 
                         // Whitelisted users, invalid licences and disabled custom modes all fall
-                        // back to Secure with the default "SecurityMode" values.
+                        // back to secured with the default "SecurityMode" values.
                         if (defaultSecModeFromLogon)
                         {
-                            newSecMode = SecurityModeBase.Secure;
+                            newSecMode = SecurityModeBase.secured;
                             // use default data for the "SecurityMode" category
                             settings.Values["SecurityMode"].Merge(UserSettings.GetDefaultData()["SecurityMode"]);
                         }
