@@ -13,6 +13,7 @@ namespace RDS_Knight_Common
         public static void ResetAllUsersRegistries(ILog log)
         {
             SecurityMode windows = SecurityMode.Load(SecurityModeBase.windows);
+            var defaultSettings = UserSettings.GetDefaultData()["SecurityMode"];
 
             foreach (string sid in Registry.Users.GetSubKeyNames())
             {
@@ -20,7 +21,7 @@ namespace RDS_Knight_Common
                 {
                     try
                     {
-                        windows.ApplyToUser(sid, UserSettings.GetDefaultData()["SecurityMode"]);
+                        windows.ApplyToUser(sid, defaultSettings);
                         log.Info("Registry of [" + sid + "] reset.");
                     }
                     catch (Exception ex)
