@@ -18,7 +18,7 @@ namespace hb
             log.Info("==============================");
             log.Info("Application is starting...");
 
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             Console.Write("Content-Type: text/html; charset=utf-8\r\n\r\n");
             Console.Out.Flush();
 

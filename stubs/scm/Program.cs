@@ -50,15 +50,23 @@ namespace Scm
                 string[] parts = serviceEvent.Split(':');
                 int number = int.Parse(parts[1]);
                 Console.WriteLine("scm: " + serviceEvent);
-                if (parts[0] == "logon")
+                // Like the SCM, a handler that throws fails its own event only; the service runs on.
+                try
                 {
-                    var description = (SessionChangeDescription)Activator.CreateInstance(typeof(SessionChangeDescription),
-                        BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { SessionChangeReason.SessionLogon, number }, null);
-                    Call(service, "OnSessionChange", description);
+                    if (parts[0] == "logon")
+                    {
+                        var description = (SessionChangeDescription)Activator.CreateInstance(typeof(SessionChangeDescription),
+                            BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { SessionChangeReason.SessionLogon, number }, null);
+                        Call(service, "OnSessionChange", description);
+                    }
+                    else if (parts[0] == "command")
+                    {
+                        Call(service, "OnCustomCommand", number);
+                    }
                 }
-                else if (parts[0] == "command")
+                catch (TargetInvocationException ex)
                 {
-                    Call(service, "OnCustomCommand", number);
+                    Console.Error.WriteLine("scm: " + serviceEvent + " failed: " + ex.InnerException.GetType().FullName + ": " + ex.InnerException.Message);
                 }
             }
 

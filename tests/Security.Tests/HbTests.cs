@@ -38,8 +38,8 @@ namespace Security.Tests
                 startInfo.EnvironmentVariables["CONTENT_LENGTH"] = Encoding.UTF8.GetByteCount(body ?? "").ToString();
             }, body ?? "");
             const string Header = "Content-Type: text/html; charset=utf-8\r\n\r\n";
-            Assert.Contains(Header, output);
-            return output.Substring(output.IndexOf(Header) + Header.Length);
+            Assert.StartsWith(Header, output);
+            return output.Substring(Header.Length);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.ServiceProcess;
+using System.Text;
 using Microsoft.Win32;
 using RDS_Knight_Common;
 using Xunit;
@@ -103,9 +104,11 @@ namespace Security.Tests
             {
                 process.StandardInput.Write(input);
                 process.StandardInput.Close();
-                string output = process.StandardOutput.ReadToEnd();
+                // Read as bytes: the reader behind StandardOutput would drop a byte order mark.
+                var output = new MemoryStream();
+                process.StandardOutput.BaseStream.CopyTo(output);
                 process.WaitForExit();
-                return output;
+                return Encoding.UTF8.GetString(output.ToArray());
             }
         }
     }
