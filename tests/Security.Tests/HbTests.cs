@@ -29,14 +29,17 @@ namespace Security.Tests
             File.WriteAllText(Path.Combine(files, "servers.ini"), "[srv1]\nUsers=ALICE\n[srv2]\nUsers=CORP\\Domain Users\n");
         }
 
-        private static string Hb(string query, string body = null)
+        /// <summary>
+        /// A POST sends each part of the body in turn, with a pause between them.
+        /// </summary>
+        private static string Hb(string query, params string[] body)
         {
             string output = Run("mono", Path.Combine(Output, "hb.exe"), startInfo =>
             {
-                startInfo.EnvironmentVariables["REQUEST_METHOD"] = body == null ? "GET" : "POST";
+                startInfo.EnvironmentVariables["REQUEST_METHOD"] = body.Length == 0 ? "GET" : "POST";
                 startInfo.EnvironmentVariables["QUERY_STRING"] = query;
-                startInfo.EnvironmentVariables["CONTENT_LENGTH"] = Encoding.UTF8.GetByteCount(body ?? "").ToString();
-            }, body ?? "");
+                startInfo.EnvironmentVariables["CONTENT_LENGTH"] = Encoding.UTF8.GetByteCount(string.Concat(body)).ToString();
+            }, body);
             const string Header = "Content-Type: text/html; charset=utf-8\r\n\r\n";
             Assert.StartsWith(Header, output);
             return output.Substring(Header.Length);
@@ -163,6 +166,10 @@ namespace Security.Tests
 
             Assert.Equal("-user alice -psw secret -app notepad -s srv1 ", Hb("action=remoteappget&id=x1"));
             Assert.Equal("Error", Hb("action=remoteappget&id=x1"));
+
+            // A body that arrives in two parts, and values with spaces and quotes.
+            Assert.Equal("ok", Hb("", "action=remoteapppost&id=x2&user=alice&psw=secret", "&app=C%3a%5cMy+Apps%5c&title=say+%22hi%22"));
+            Assert.Equal("-user alice -psw secret -app \"C:\\My Apps\\\\\" -title \"say \\\"hi\\\"\" ", Hb("action=remoteappget&id=x2"));
         }
     }
 }

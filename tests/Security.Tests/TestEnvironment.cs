@@ -90,7 +90,7 @@ namespace Security.Tests
             File.WriteAllBytes(path, database.ToArray());
         }
 
-        public static string Run(string fileName, string arguments, Action<ProcessStartInfo> setUp = null, string input = "")
+        public static string Run(string fileName, string arguments, Action<ProcessStartInfo> setUp = null, params string[] input)
         {
             var startInfo = new ProcessStartInfo(fileName, arguments)
             {
@@ -102,7 +102,15 @@ namespace Security.Tests
             setUp?.Invoke(startInfo);
             using (Process process = Process.Start(startInfo))
             {
-                process.StandardInput.Write(input);
+                for (int part = 0; part < input.Length; part++)
+                {
+                    if (part > 0)
+                    {
+                        process.StandardInput.Flush();
+                        System.Threading.Thread.Sleep(500);
+                    }
+                    process.StandardInput.Write(input[part]);
+                }
                 process.StandardInput.Close();
                 // Read as bytes: the reader behind StandardOutput would drop a byte order mark.
                 var output = new MemoryStream();

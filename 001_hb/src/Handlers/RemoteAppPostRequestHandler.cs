@@ -22,8 +22,8 @@ namespace hb.Handlers
         protected override void ProcessAuthenticatedRequest()
         {
             string line = string.Format("-user {0} -psw {1} {2}",
-                Credentials.Current.Login,
-                Credentials.Current.Password,
+                Utils.QuoteArgument(Credentials.Current.Login),
+                Utils.QuoteArgument(Credentials.Current.Password),
                 Request.Instance.GetRemoteAppParameters());
 
             if (!Directory.Exists(RemoteAppDirectory))

@@ -60,7 +60,7 @@ namespace hb.Helper
             {
                 foreach (SectionData sectionName in Data.Sections)
                 {
-                    if (sectionName.SectionName.ToLowerInvariant() == section)
+                    if (sectionName.SectionName.ToLowerInvariant() == section.ToLowerInvariant())
                     {
                         return sectionName.Keys[key];
                     }

@@ -110,12 +110,38 @@ namespace hb.Helper
             return encoding.GetString(textAsBytes);
         }
         
+        /// <summary>
+        /// Quotes one command-line argument the way CommandLineToArgvW reads it back, so that
+        /// spaces and quotes in it cannot split it into several arguments.
+        /// </summary>
+        internal static string QuoteArgument(string argument)
+        {
+            if (argument.Length > 0 && argument.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
+            {
+                return argument;
+            }
+
+            StringBuilder builder = new StringBuilder("\"");
+            int backslashes = 0;
+            foreach (char c in argument)
+            {
+                if (c == '\\')
+                {
+                    backslashes++;
+                    continue;
+                }
+                builder.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes).Append(c);
+                backslashes = 0;
+            }
+            return builder.Append('\\', backslashes * 2).Append('"').ToString();
+        }
+
         private static string GetGroupsOf(string login)
         {
             StringBuilder builder = new StringBuilder(1048576);
 
             bool result = false;
-            if (IsWow64())
+            if (Environment.Is64BitProcess)
             {
                 result = NativeMethods.GetGroupsOf_x64(builder, login);
             }

@@ -68,9 +68,8 @@ namespace hb.Model
                 using (BinaryReader binaryReader = new BinaryReader(stream))
                 {
                     int length = int.Parse(Environment.GetEnvironmentVariable("CONTENT_LENGTH"));
-                    buffer = new byte[length];
-                    binaryReader.Read(buffer, 0, length);
-                    queryString = Encoding.UTF8.GetString(buffer, 0, length);
+                    buffer = binaryReader.ReadBytes(length);
+                    queryString = Encoding.UTF8.GetString(buffer);
                 }
             }
 
@@ -142,7 +141,7 @@ namespace hb.Model
                     string value = _parameters[key];
                     if (!string.IsNullOrEmpty(value))
                     {
-                        remoteAppParameters += String.Format("-{0} {1} ", key, value);
+                        remoteAppParameters += String.Format("{0} {1} ", Utils.QuoteArgument("-" + key), Utils.QuoteArgument(value));
                     }
                 }
             }
