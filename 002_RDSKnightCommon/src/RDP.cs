@@ -35,6 +35,7 @@ namespace RDS_Knight_Common
                 {
                     // If the key could not be found use the most common as default
                 }   
+                rdpRegKey.Close();
             }
 
             return port;
@@ -68,6 +69,7 @@ namespace RDS_Knight_Common
                             winStationName = winGrandChildStationKeyName;
                         }
                     }
+                    winStationParentKey.Close();
                 }
             }
             return winStationName;
@@ -91,6 +93,7 @@ namespace RDS_Knight_Common
                 catch
                 {
                 }
+                installPathKeys.Close();
             }
 
             return tsplusInstallPath;

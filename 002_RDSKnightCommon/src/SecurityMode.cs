@@ -852,10 +852,12 @@ NoDispCPL=xxxx
             {
                 ChangeRegistryKey(sid, "Policies-Explorer", "DisallowRun", "1", ref hasChangedSomething);
                 // The entries are numbered from 1 and hold the FileName, not the full path. They
-                // overwrite the earlier entries, but when the new list is shorter than the old
-                // one, the higher-numbered old entries stay in place.
+                // overwrite the earlier entries, and the entries after them are cleared up to 31,
+                // as for an empty list, so that a shorter list leaves none of the old ones.
                 for (int i = 0; i < applications.Count; i++)
                     ChangeRegistryKey(sid, "Policies-Explorer-DisallowRun", (i + 1).ToString(), applications[i].FileName, ref hasChangedSomething);
+                for (int i = applications.Count + 1; i < 32; i++)
+                    ChangeRegistryKey(sid, "Policies-Explorer-DisallowRun", (i).ToString(), "xxxx", ref hasChangedSomething);
             }
 
             // The profile sections are written last, so a key that a profile section shares with a

@@ -49,6 +49,11 @@ namespace Security.Tests
         {
             var settings = UserSettings.GetDefaultData()["SecurityMode"];
             File.WriteAllText("tool.exe", "");
+            File.WriteAllText("other.exe", "");
+            settings["DisallowedApplications"] = Path.GetFullPath("other.exe") + "|" + Path.GetFullPath("tool.exe");
+            SecurityMode.Load(SecurityModeBase.kiosk).ApplyToUser(Sid, settings);
+
+            // The shorter list clears the second entry of the longer one.
             settings["DisallowedApplications"] = Path.GetFullPath("tool.exe") + "|/missing/other.exe";
 
             SecurityMode.Load(SecurityModeBase.secured).ApplyToUser(Sid, settings);
