@@ -29,8 +29,7 @@ namespace RDS_Knight_Service
         private ushort PortRDP;
         private LookupService GeoIP;
         /// <summary>
-        /// Zero means the local server for WTS calls. The helpers below pass IntPtr.Zero directly,
-        /// which is the same value.
+        /// Zero means the local server for WTS calls.
         /// </summary>
         private static IntPtr WTS_CURRENT_SERVER_HANDLE = IntPtr.Zero;
         /// <summary>
@@ -186,9 +185,7 @@ namespace RDS_Knight_Service
         {
             // Only SessionLogon is handled. Unlock, reconnect and logoff events fall through with
             // no action.
-            SessionChangeReason reason = sessionEvent.Reason;
-
-            switch (reason)
+            switch (sessionEvent.Reason)
             {
                 case SessionChangeReason.SessionLogon:
 
@@ -225,7 +222,7 @@ namespace RDS_Knight_Service
 
                     /////////////////////////////
                     // SECURITY MODE MANAGEMENT
-                    bool secModeGroupOverrided = false;
+                    bool secModeHasChangedSomething = false;
                     // Stays true unless a custom mode is taken from settings. It also decides
                     // below whether the trial popup can show.
                     bool defaultSecModeFromLogon = true;
@@ -257,12 +254,12 @@ namespace RDS_Knight_Service
 
                         if (secMode != null)
                         {
-                            // The return value says whether a group rule forced the mode. It is
-                            // passed on so the session helper refreshes Explorer.
-                            secModeGroupOverrided = secMode.ApplyToUser(usersid, settings.Values["SecurityMode"]);
+                            // The return value says whether the mode changed any registry value. It
+                            // is passed on so the session helper refreshes Explorer.
+                            secModeHasChangedSomething = secMode.ApplyToUser(usersid, settings.Values["SecurityMode"]);
                             log.Debug("SecurityMode applied!");
 
-                            if (secModeGroupOverrided)
+                            if (secModeHasChangedSomething)
                             {
                                 log.Info("User " + username + " forced to Security Mode '" + newSecMode + "'"
                                     + (defaultSecModeFromLogon ? " (default no custom)" : "") + ".");
@@ -273,7 +270,7 @@ namespace RDS_Knight_Service
                     /////////////////////////////
 
                     // after security mode has been applied
-                    bool valid = false;
+                    bool mustDisplayTrialPopup = false;
                     int gracePeriodRemainingDays = 0;
 
                     // The popup flag can only be set for whitelisted users or users with a custom
@@ -283,19 +280,19 @@ namespace RDS_Knight_Service
                     {
                         if ((this.License.IsValid) && (this.License.Type == LicenseType.Trial))
                         {
-                            valid = true;
+                            mustDisplayTrialPopup = true;
                             gracePeriodRemainingDays = this.License.RemainingDays;
                         }
                         else if ((!this.License.IsValid) && (File.Exists("license.lic")))
                         {
-                            valid = true;
+                            mustDisplayTrialPopup = true;
                             gracePeriodRemainingDays = -1;
                         }
                     }
 
                     ///////////////////////////
 
-                    RunRDSKnightSessionProgram(sessionEvent.SessionId, secModeGroupOverrided, valid, gracePeriodRemainingDays);
+                    RunRDSKnightSessionProgram(sessionEvent.SessionId, secModeHasChangedSomething, mustDisplayTrialPopup, gracePeriodRemainingDays);
 
                     ////////////////////////////////////////////////////////////////////
                     // POINT OF NO RETURN
@@ -348,7 +345,7 @@ namespace RDS_Knight_Service
                     if ((this.License.IsValid) && (!mustLogOffUser) && (!isWhitelisted)
                         && settings.Values["WorkingHoursRestrictions"]["Enabled"] == "yes")
                     {
-                        bool mustLogOffUserByWorkingHours = false;
+                        bool isInWorkingHours = false;
 
                         DateTime now = DateTime.Now;
 
@@ -384,14 +381,12 @@ namespace RDS_Knight_Service
                                     || ((now.Hour == begin.Hours) && (now.Minute >= begin.Minutes)))
                                     && ((now.Hour < end.Hours) || ((now.Hour == end.Hours) && (now.Minute <= end.Minutes))))
                                 {
-                                    mustLogOffUserByWorkingHours = true;
+                                    isInWorkingHours = true;
                                 }
                             }
                         }
 
-                        // The flag is true when the time is inside the allowed window. Logoff
-                        // happens when it stayed false.
-                        if (mustLogOffUserByWorkingHours == false)
+                        if (isInWorkingHours == false)
                         {
                             log.Debug("Must be logged of because of working hours [" + workinghours + "]");
                             mustLogOffUser = true;
@@ -544,7 +539,7 @@ namespace RDS_Knight_Service
 
             // strLen is a byte count including the terminator, so a value of 1 is an empty name
             // and is treated as a failure.
-            if (WTSQuerySessionInformation(IntPtr.Zero,
+            if (WTSQuerySessionInformation(WTS_CURRENT_SERVER_HANDLE,
                 sessionId, WtsInfoClass.WTSClientName, out buffer, out strLen) && strLen > 1)
             {
                 clientname = Marshal.PtrToStringAnsi(buffer);
@@ -564,14 +559,14 @@ namespace RDS_Knight_Service
             // nobody logged on.
             string username = "SYSTEM";
 
-            if (WTSQuerySessionInformation(System.IntPtr.Zero,
+            if (WTSQuerySessionInformation(WTS_CURRENT_SERVER_HANDLE,
                 sessionId, WtsInfoClass.WTSUserName, out buffer, out strLen) && strLen > 1)
             {
                 username = Marshal.PtrToStringAnsi(buffer);
                 WTSFreeMemory(buffer);
 
                 // if process not running under SYSTEM
-                if (WTSQuerySessionInformation(System.IntPtr.Zero,
+                if (WTSQuerySessionInformation(WTS_CURRENT_SERVER_HANDLE,
                     sessionId, WtsInfoClass.WTSDomainName, out buffer, out strLen) && strLen > 1)
                 {
                     username = Marshal.PtrToStringAnsi(buffer) + "\\" + username;
