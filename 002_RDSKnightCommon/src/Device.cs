@@ -9,7 +9,7 @@ namespace RDS_Knight_Common
 
         public static List<Device> GetDevicesListFromSettingsValue(string value)
         {
-            List<Device> _device = new List<Device>();
+            List<Device> devices = new List<Device>();
             // A null value throws here. Empty entries are dropped, so "a||b" gives two devices, A
             // and B.
             string[] devices_names = value.Split('|');
@@ -17,10 +17,10 @@ namespace RDS_Knight_Common
             {
                 if (!String.IsNullOrEmpty(devices_name))
                 {
-                    _device.Add(new Device() { Name = devices_name.ToUpper() });
+                    devices.Add(new Device() { Name = devices_name.ToUpper() });
                 }
             }
-            return _device;
+            return devices;
         }
 
         public static string GetSettingsValueFromDevicesList(List<Device> devices)
@@ -45,8 +45,8 @@ namespace RDS_Knight_Common
 
         public override bool Equals(object obj)
         {
-            Device _device = obj as Device;
-            if (_device == null)
+            Device device = obj as Device;
+            if (device == null)
             {
                 return false;
             }
@@ -54,7 +54,7 @@ namespace RDS_Knight_Common
             {
                 // Comparison is case-sensitive, so it matches parsed devices only because parsing
                 // upper-cases their names.
-                return (this.Name == _device.Name);
+                return (this.Name == device.Name);
             }
         }
 

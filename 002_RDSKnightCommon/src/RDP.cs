@@ -59,14 +59,14 @@ namespace RDS_Knight_Common
                 {
                     // If more than one subkey passes the filter, the last one in enumeration order
                     // wins.
-                    foreach(string winGrandChildStationKeyName in winStationParentKey.GetSubKeyNames())
+                    foreach(string winStationKeyName in winStationParentKey.GetSubKeyNames())
                     {
                         // Console and the other product's own session are skipped, so only the
                         // remote desktop listener's station is left.
-                        if(winGrandChildStationKeyName != "Console"
-                            && winGrandChildStationKeyName != tsplusWinStationName)
+                        if(winStationKeyName != "Console"
+                            && winStationKeyName != tsplusWinStationName)
                         {
-                            winStationName = winGrandChildStationKeyName;
+                            winStationName = winStationKeyName;
                         }
                     }
                     winStationParentKey.Close();

@@ -846,7 +846,7 @@ NoDispCPL=xxxx
             {
                 ChangeRegistryKey(sid, "Policies-Explorer", "DisallowRun", "xxxx", ref hasChangedSomething);
                 for (int i = 1; i < 32; i++)
-                    ChangeRegistryKey(sid, "Policies-Explorer-DisallowRun", (i).ToString(), "xxxx", ref hasChangedSomething);
+                    ChangeRegistryKey(sid, "Policies-Explorer-DisallowRun", i.ToString(), "xxxx", ref hasChangedSomething);
             }
             else
             {
@@ -857,7 +857,7 @@ NoDispCPL=xxxx
                 for (int i = 0; i < applications.Count; i++)
                     ChangeRegistryKey(sid, "Policies-Explorer-DisallowRun", (i + 1).ToString(), applications[i].FileName, ref hasChangedSomething);
                 for (int i = applications.Count + 1; i < 32; i++)
-                    ChangeRegistryKey(sid, "Policies-Explorer-DisallowRun", (i).ToString(), "xxxx", ref hasChangedSomething);
+                    ChangeRegistryKey(sid, "Policies-Explorer-DisallowRun", i.ToString(), "xxxx", ref hasChangedSomething);
             }
 
             // The profile sections are written last, so a key that a profile section shares with a
@@ -953,12 +953,11 @@ NoDispCPL=xxxx
                         {
                             // Ignored if an error occurs
                         }
-                        string newValue = value;
                         // The old value is set only when it was a readable string; a missing or
                         // non-string value gives null here and forces the write.
-                        if (actualValue == null || actualValue != newValue)
+                        if (actualValue == null || actualValue != value)
                         {
-                            registryKey.SetValue(name, newValue, RegistryValueKind.String);
+                            registryKey.SetValue(name, value, RegistryValueKind.String);
                             hasChangedSomething = true;
                         }
 
