@@ -58,11 +58,11 @@ namespace hb.Helper
 
             if (ignoreCase)
             {
-                foreach (SectionData sectionName in Data.Sections)
+                foreach (SectionData sectionData in Data.Sections)
                 {
-                    if (sectionName.SectionName.ToLowerInvariant() == section.ToLowerInvariant())
+                    if (sectionData.SectionName.ToLowerInvariant() == section.ToLowerInvariant())
                     {
-                        return sectionName.Keys[key];
+                        return sectionData.Keys[key];
                     }
                 }
 

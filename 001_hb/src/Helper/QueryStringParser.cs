@@ -31,11 +31,11 @@ namespace hb.Helper
 
                 foreach (string pair in pairs)
                 {
-                    int index1 = pair.IndexOf('=');
-                    if (index1 > 0)
+                    int separatorIndex = pair.IndexOf('=');
+                    if (separatorIndex > 0)
                     {
-                        string key = pair.Substring(0, index1);
-                        string value = pair.Substring(index1 + 1);
+                        string key = pair.Substring(0, separatorIndex);
+                        string value = pair.Substring(separatorIndex + 1);
                         if (!string.IsNullOrEmpty(value))
                         {
                             value = HttpUtility.UrlDecode(value, Encoding.UTF8);
